@@ -333,7 +333,7 @@ namespace InstallerGARSATECBeta
             string user = "ftp_user";
             string password = "<FTP_PASSWORD>";
             string filenameGarsatec = "GarsatecSetup";
-            if (new FileInfo(filenameGarsatec).Exists) return;
+            if (new FileInfo(filenameGarsatec + ".exe").Exists) return;
             try
             {
 
