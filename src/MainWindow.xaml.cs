@@ -48,12 +48,12 @@ namespace InstallerGARSATECBeta
             FirstInstaller();
         }
 
-        private void butt_complete_Click(object sender, RoutedEventArgs e)
+        private async void butt_complete_Click(object sender, RoutedEventArgs e)
         {
             string frnfolder = @"C:\Program Files (x86)\FastReports\FastReport.Net Trial";
             float older = CalculateFolderSize(frnfolder);
             if (older > 139999999) this.Close();
-            else FRNDemoInstaller();
+            else await FRNDemoInstaller();
         }
 
         private void FirstInstaller()
@@ -61,10 +61,10 @@ namespace InstallerGARSATECBeta
             SetupDownloader();
         }
 
-        private void SecondInstaller()
+        private async void SecondInstaller()
         {
             text_3_status.Text = status_proc;
-            SetupInstaller();
+            await SetupInstaller();
             MessageBoxResult resultinstallerrun = MessageBox.Show("Вы хотите установить .Net?", ".Net установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (resultinstallerrun == MessageBoxResult.Yes)
             {
@@ -76,7 +76,7 @@ namespace InstallerGARSATECBeta
             MessageBoxResult resultfrnrun = MessageBox.Show("Вы хотите установить FRNet", "FRNet установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (resultfrnrun == MessageBoxResult.Yes)
             {
-                FRNDemoInstaller();
+                await FRNDemoInstaller();
             }
             text_4_status.Text = status_comp;
             text_5_status.Text = status_proc;
@@ -84,7 +84,7 @@ namespace InstallerGARSATECBeta
             MessageBoxResult resultanyrun = MessageBox.Show("Вы хотите установить Anydesk", "Anydesk установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (resultanyrun == MessageBoxResult.Yes)
             {
-                AnydeskInstaller();
+                await AnydeskInstaller();
             }
             text_5_status.Text = status_comp;
             text_6_status.Text = status_proc;
@@ -92,7 +92,7 @@ namespace InstallerGARSATECBeta
             MessageBoxResult resultdriverrun = MessageBox.Show("Вы хотите установить Printer", "Printer установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (resultdriverrun == MessageBoxResult.Yes)
             {
-                PrinterDriverInstaller();
+                await PrinterDriverInstaller();
             }
             text_6_status.Text = status_comp;
 
@@ -161,7 +161,7 @@ namespace InstallerGARSATECBeta
             return Int64.Parse(tokens[21]);
         }
 
-        private void SetupInstaller()
+        private async Task SetupInstaller()
         {
             var processInstall = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo("GarsatecSetup.exe") };
             if (CheckApplicationsInstalled("GARSATECBeta")) return;
@@ -172,10 +172,10 @@ namespace InstallerGARSATECBeta
                 {
                     if (processInstall.HasExited)
                     {
-                        if (MessageBox.Show("Начать установку компонента заново? (Setup Installer)", "Установка компонентов", MessageBoxButton.YesNo) == MessageBoxResult.Yes) SecondInstaller();
+                        if (MessageBox.Show("Начать установку компонента заново? (Setup Installer)", "Установка компонентов", MessageBoxButton.YesNo) == MessageBoxResult.Yes) processInstall.Start();
                         else break;
                     }
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
             }
             catch (Exception ex)
@@ -184,7 +184,7 @@ namespace InstallerGARSATECBeta
             }
         }
 
-        private void FRNDemoInstaller()
+        private async Task FRNDemoInstaller()
         {
             string path = @"C:\Program Files (x86)\GARSATECBeta\Packeges\FRNetDemo.msi";
             string frnfolder = @"C:\Program Files (x86)\FastReports\FastReport.Net Trial";
@@ -194,12 +194,12 @@ namespace InstallerGARSATECBeta
             try
             {
                 processFRnDemo.Start();
-                while (CalculateFolderSize(frnfolder) <= 140198481) Thread.Sleep(1000);
+                while (!processFRnDemo.HasExited && CalculateFolderSize(frnfolder) <= 140198481) await Task.Delay(1000);
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show("FRNet cant install\n" + ex); }
         }
 
-        private void AnydeskInstaller()
+        private async Task AnydeskInstaller()
         {
             if (CheckApplicationsInstalled("AnyDesk")) return;
             string path = @"C:\Program Files (x86)\GARSATECBeta\Packeges\AnyDesk.exe";
@@ -207,12 +207,12 @@ namespace InstallerGARSATECBeta
             try
             {
                 processAnydesk.Start();
-                while (!CheckApplicationsInstalled("AnyDesk")) Thread.Sleep(1000);
+                while (!processAnydesk.HasExited && !CheckApplicationsInstalled("AnyDesk")) await Task.Delay(1000);
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show("Anydesk cant install\n" + ex); }
         }
 
-        private void PrinterDriverInstaller()
+        private async Task PrinterDriverInstaller()
         {
             string path = @"C:\Program Files (x86)\GARSATECBeta\Packeges\XPrinter Driver Setup V7.77.exe";
             var processDriver = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo(path) };
@@ -223,14 +223,14 @@ namespace InstallerGARSATECBeta
                 {
                     if (processDriver.HasExited)
                     {
-                        if (MessageBox.Show("Начать установку компонента заново? Driver", "Установка компонентов", MessageBoxButton.YesNo) == MessageBoxResult.Yes) SecondInstaller();
+                        if (MessageBox.Show("Начать установку компонента заново? Driver", "Установка компонентов", MessageBoxButton.YesNo) == MessageBoxResult.Yes) processDriver.Start();
                         else return;
                     }
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
-                processDriver.WaitForExit();
+                await Task.Run(() => processDriver.WaitForExit());
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show("Printer cant install\n" + ex); }
         }
 
         private void NetRuntimeInstallaer()
@@ -242,7 +242,7 @@ namespace InstallerGARSATECBeta
             {
                 processNET.Start();
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { MessageBox.Show(".Net cant install\n" + ex); }
         }
 
         private float CalculateFolderSize(string folder)
@@ -345,29 +345,39 @@ namespace InstallerGARSATECBeta
                 long fileSize = FtpGetFileSize(downloadURL, user, password);
                 requestSize.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                FtpWebResponse responseSize = (FtpWebResponse)requestSize.GetResponse();
-                Stream resStream = responseSize.GetResponseStream();
-                FileStream fs = File.Create(filenameGarsatec + ".exe");
-                byte[] resBuffer = new byte[bufferSize];
-                int readCount = resStream.Read(resBuffer, 0, resBuffer.Length);
-                while (readCount > 0)
+                using (FtpWebResponse responseSize = (FtpWebResponse)requestSize.GetResponse())
+                using (Stream resStream = responseSize.GetResponseStream())
+                using (FileStream fs = File.Create(filenameGarsatec + ".exe"))
                 {
-                    fs.Write(resBuffer, 0, readCount);
-                    fileDownloaded += readCount;
-                    (sender as BackgroundWorker).ReportProgress((int)(fileDownloaded * 100 / fileSize));
-                    readCount = resStream.Read(resBuffer, 0, resBuffer.Length);
+                    byte[] resBuffer = new byte[bufferSize];
+                    int readCount = resStream.Read(resBuffer, 0, resBuffer.Length);
+                    while (readCount > 0)
+                    {
+                        fs.Write(resBuffer, 0, readCount);
+                        fileDownloaded += readCount;
+                        (sender as BackgroundWorker).ReportProgress((int)(fileDownloaded * 100 / fileSize));
+                        readCount = resStream.Read(resBuffer, 0, resBuffer.Length);
+                    }
+                    fs.Close();
+                    responseSize.Close();
                 }
-                fs.Close();
-                responseSize.Close();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Setup can not be downloaded\n" + ex);
+                File.Delete(filenameGarsatec + ".exe");
+                e.Cancel = true;
 
             }
         }
         void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Cancelled)
+            {
+                text_2_status.Text = status_wait;
+                butt_start.Visibility = Visibility.Visible;
+                return;
+            }
             text_2_status.Text = status_comp;
             SecondInstaller();
         }
