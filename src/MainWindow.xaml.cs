@@ -65,10 +65,10 @@ namespace InstallerGARSATECBeta
         {
             text_3_status.Text = status_proc;
             await SetupInstaller();
-            MessageBoxResult resultinstallerrun = MessageBox.Show("Вы хотите установить .Net?", ".Net установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (resultinstallerrun == MessageBoxResult.Yes)
+            MessageBoxResult resultnetrun = MessageBox.Show("Вы хотите установить .Net?", ".Net установка", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            if (resultnetrun == MessageBoxResult.Yes)
             {
-                NetRuntimeInstallaer();
+                NetRuntimeInstaller();
             }
             text_3_status.Text = status_comp;
             text_4_status.Text = status_proc;
@@ -120,11 +120,11 @@ namespace InstallerGARSATECBeta
                 }
             }
 
-            var processUninstall = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo(downloadDirectory + "\\" + filenameWinrar) };
+            var processArchiver = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo(downloadDirectory + "\\" + filenameWinrar) };
             try
             {
-                processUninstall.Start();
-                processUninstall.WaitForExit();
+                processArchiver.Start();
+                processArchiver.WaitForExit();
             }
             catch (Exception ex)
             {
@@ -233,7 +233,7 @@ namespace InstallerGARSATECBeta
             catch (Exception ex) { MessageBox.Show("Printer cant install\n" + ex); }
         }
 
-        private void NetRuntimeInstallaer()
+        private void NetRuntimeInstaller()
         {
             if (CheckApplicationsInstalled("windowsdesktop-runtime-6.0.21-win-x64")) return;
             string path = @"C:\Program Files (x86)\GARSATECBeta\Packeges\windowsdesktop-runtime-6.0.21-win-x64.exe";
@@ -286,8 +286,8 @@ namespace InstallerGARSATECBeta
         private bool CheckApplicationsInstalled(String name)
         {
             var displayName = "";
-            var appAdd64 = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-            using (var key = Registry.LocalMachine.OpenSubKey(appAdd64))
+            var uninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+            using (var key = Registry.LocalMachine.OpenSubKey(uninstallKey))
             {
                 foreach (var subKeyName in key.GetSubKeyNames())
                     using (var subKey = key.OpenSubKey(subKeyName))
@@ -337,16 +337,16 @@ namespace InstallerGARSATECBeta
             try
             {
 
-                FtpWebRequest requestSize = (FtpWebRequest)WebRequest.Create(downloadURL);
-                requestSize.Credentials = new NetworkCredential(user, password);
-                requestSize.UsePassive = false;
+                FtpWebRequest request = (FtpWebRequest)WebRequest.Create(downloadURL);
+                request.Credentials = new NetworkCredential(user, password);
+                request.UsePassive = false;
                 int bufferSize = 64;
                 long fileDownloaded = 0;
                 long fileSize = FtpGetFileSize(downloadURL, user, password);
-                requestSize.Method = WebRequestMethods.Ftp.DownloadFile;
+                request.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                using (FtpWebResponse responseSize = (FtpWebResponse)requestSize.GetResponse())
-                using (Stream resStream = responseSize.GetResponseStream())
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+                using (Stream resStream = response.GetResponseStream())
                 using (FileStream fs = File.Create(filenameGarsatec + ".exe"))
                 {
                     byte[] resBuffer = new byte[bufferSize];
@@ -359,7 +359,7 @@ namespace InstallerGARSATECBeta
                         readCount = resStream.Read(resBuffer, 0, resBuffer.Length);
                     }
                     fs.Close();
-                    responseSize.Close();
+                    response.Close();
                 }
             }
             catch (Exception ex)
