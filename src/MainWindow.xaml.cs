@@ -51,8 +51,7 @@ namespace InstallerGARSATECBeta
         private async void butt_complete_Click(object sender, RoutedEventArgs e)
         {
             string frnfolder = @"C:\Program Files (x86)\FastReports\FastReport.Net Trial";
-            float older = CalculateFolderSize(frnfolder);
-            if (older > 139999999) this.Close();
+            if (CalculateFolderSize(frnfolder) > 139999999) this.Close();
             else await FRNDemoInstaller();
         }
 
@@ -188,8 +187,7 @@ namespace InstallerGARSATECBeta
         {
             string path = @"C:\Program Files (x86)\GARSATECBeta\Packeges\FRNetDemo.msi";
             string frnfolder = @"C:\Program Files (x86)\FastReports\FastReport.Net Trial";
-            float older = CalculateFolderSize(frnfolder);
-            if (older > 139999999) return;
+            if (CalculateFolderSize(frnfolder) > 139999999) return;
             var processFRnDemo = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo(path) };
             try
             {
@@ -294,7 +292,7 @@ namespace InstallerGARSATECBeta
                     {
                         displayName = subKey.GetValue("DisplayName") == null ? null : subKey.GetValue("DisplayName").ToString();
                         if (displayName != null)
-                            if (displayName.ToString() == name) return (true);
+                            if (displayName == name) return (true);
                     }
             }
             return (false);
@@ -387,8 +385,7 @@ namespace InstallerGARSATECBeta
             string userPathDesktop = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Desktop", null).ToString();
             var target = "";
             DirectoryInfo dirInfo = new DirectoryInfo(userPathDesktop);
-            FileInfo[] file = dirInfo.GetFiles();
-            foreach (FileInfo f in file)
+            foreach (FileInfo f in dirInfo.GetFiles())
             {
                 if (f.Name.Contains("GARSATECBeta"))
                 {
